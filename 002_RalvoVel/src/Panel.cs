@@ -299,7 +299,7 @@ namespace RalvoVel {
                 // A new theme is reported only after two readings in a row agree; for example with
                 // 2 reported, readings 3 then 3 give a streak of 2 and one themeChanged event,
                 // while a single 3 between 2s does nothing.
-                if (reportedTheme > 0 && themeStreak >= 2 && no != reportedTheme) {
+                if (reportedTheme > 0 && no > 0 && themeStreak >= 2 && no != reportedTheme) {
                     Program.Log("theme-changed " + reportedTheme + "→" + no + " color=" + lastColor.ToString("X6"));
                     reportedTheme = no;
                     Event("themeChanged");
