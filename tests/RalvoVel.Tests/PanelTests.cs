@@ -52,6 +52,7 @@ namespace RalvoVel.Tests {
                 Dictionary<string, object> reply = Json.Object(host.StandardOutput.ReadLine());
                 Assert.Equal(1, reply["id"]);
                 Assert.Equal("0.1.2", ((Dictionary<string, object>)reply["data"])["version"]);
+                lock (errors) Assert.Contains("WebView2 stand-in: page " + Path.Combine(Page.Folder, "web", "index.html"), errors.ToString());
                 host.Kill();
                 // The panel's own lifetime check closes it, which ends its output.
                 Thread reader = new Thread(() => host.StandardOutput.ReadToEnd());
