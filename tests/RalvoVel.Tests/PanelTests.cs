@@ -110,6 +110,9 @@ namespace RalvoVel.Tests {
             Assert.Equal("456789", Encoding.ASCII.GetString(Convert.FromBase64String((string)page.Data("read", A("path", path, "offset", 4, "length", 100)))));
             Assert.Equal("", page.Data("read", A("path", path, "offset", 10, "length", 5)));
             Assert.Equal("", page.Data("read", A("path", path, "offset", 11, "length", 5)));
+            // A reply past the serializer's default length limit still goes out.
+            System.IO.File.WriteAllBytes(path, new byte[3 << 20]);
+            Assert.Equal(3 << 20, Convert.FromBase64String((string)page.Data("read", A("path", path, "length", 3 << 20))).Length);
             Assert.Equal("读取长度无效", page.Error("read", A("path", path, "length", -1)));
             Assert.Equal("读取长度无效", page.Error("read", A("path", path, "length", 64 * 1024 * 1024 + 1)));
         }
