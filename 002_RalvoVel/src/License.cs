@@ -34,8 +34,7 @@ namespace RalvoVel {
         /// server's or the connection's message when it is not accepted.
         /// </summary>
         public async Task<object> Perform(Dictionary<string, object> a) {
-            object v;
-            string action = a.TryGetValue("action", out v) && v != null ? v.ToString() : "";
+            string action = Panel.S(a, "action");
             switch (action) {
             case "status": {
                 string code = File.Exists(CodeFile) ? File.ReadAllText(CodeFile).Trim() : "";
@@ -47,7 +46,7 @@ namespace RalvoVel {
                 return new Dictionary<string, object> { { "active", usable }, { "code", code } };
             }
             case "activate": {
-                string code = a.TryGetValue("code", out v) && v != null ? v.ToString().Trim() : "";
+                string code = Panel.S(a, "code").Trim();
                 if (code == "") throw new Exception("请输入激活码。");
                 await Activate(code);
                 return new Dictionary<string, object> { { "active", usable }, { "code", code } };

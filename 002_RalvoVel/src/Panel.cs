@@ -359,7 +359,7 @@ namespace RalvoVel {
         /// A missing or null key gives an empty string; other values are converted with invariant
         /// culture.
         /// </summary>
-        static string S(Dictionary<string, object> a, string key) {
+        internal static string S(Dictionary<string, object> a, string key) {
             object v;
             return a.TryGetValue(key, out v) && v != null ? Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture) : "";
         }

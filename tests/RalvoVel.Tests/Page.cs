@@ -52,9 +52,9 @@ namespace RalvoVel.Tests {
             return id;
         }
 
-        public Dictionary<string, object> Next(int timeout = 20000) {
+        public Dictionary<string, object> Next() {
             string line;
-            return output.Lines.TryTake(out line, timeout) ? Json.Object(line) : null;
+            return output.Lines.TryTake(out line, 20000) ? Json.Object(line) : null;
         }
 
         /// <summary>
