@@ -61,12 +61,13 @@ namespace RalvoVel.Cdr
                         "--parent " + host.Id + " --host \"" + host.MainModule.FileName + "\" --dock " + hwnd.ToInt64());
                     psi.UseShellExecute = false;
                     psi.WorkingDirectory = Path.GetDirectoryName(panel);
-                    Process.Start(psi);
+                    Process.Start(psi).Dispose();
                 }
                 else
                 {
                     SysMessageBox.Show("字迹安装不完整：找不到 RalvoVelCDR.exe。请重新安装。", "字迹");
                 }
+                host.Dispose();
             }
             catch (Exception ex)
             {

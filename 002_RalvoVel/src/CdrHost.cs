@@ -295,10 +295,10 @@ namespace RalvoVel {
       CdrFace face = Face(ps);
       dynamic doc = Doc(true);
       // Undoing the previous preview first means only the latest trial face remains on the
-      // document.
+      // document; as in TrialEnd, only on the document the preview was made on.
       if (trial && TrialOn && trialApplied) {
         // 换着试：先撤掉上一次试字
-        Back(doc);
+        if (DocId(doc) == trialDoc) Back(doc);
         trialApplied = false;
       }
       List<Target> targets = Targets(doc);
