@@ -157,7 +157,7 @@ namespace RalvoVel {
       }
       catch (ArgumentException) { throw new Exception("CorelDRAW 已退出。"); }
       object found = null;
-      string progId = "CorelDRAW.Application." + major + "";
+      string progId = "CorelDRAW.Application." + major;
       // A COMException here only means no instance is registered, so it is swallowed and creation
       // is tried next.
       try { found = Marshal.GetActiveObject(progId); } catch (COMException) { }
@@ -189,7 +189,7 @@ namespace RalvoVel {
     /// </summary>
     object Doc(bool required) {
       dynamic a = App();
-      if (((dynamic)a).Documents.Count == 0) { if (required) throw new Exception("请先打开 CorelDRAW 文档。"); return null; }
+      if (a.Documents.Count == 0) { if (required) throw new Exception("请先打开 CorelDRAW 文档。"); return null; }
       return a.ActiveDocument;
     }
 
@@ -340,7 +340,7 @@ namespace RalvoVel {
       foreach (dynamic t in targets) {
         // Unreadable ranges add 0; for example, three 2000-character ranges total 4000 after two
         // and 6000 after the third, so it throws before any trial state is set.
-        try { chars += (int)(((dynamic)t.Range).End) - (int)(((dynamic)t.Range).Start); } catch (Exception) { }
+        try { chars += (int)t.Range.End - (int)t.Range.Start; } catch (Exception) { }
         if (chars > 5000) throw new Exception("选中的文字太多（超过 5000 字），试字只支持少量文字。");
       }
       TrialOn = true; trialApplied = false; trialDoc = DocId(doc);
@@ -365,11 +365,11 @@ namespace RalvoVel {
     // 当前文档（各页和主页面）文字里用到的字体
     object DocFonts() {
       dynamic doc = Doc(false);
-      var seen = new List<string>();
-      if (doc == null) return seen;
+      var result = new List<string>();
+      if (doc == null) return result;
       if (faces == null) Fonts();
 
-      HashSet<string> used = new HashSet<string>();
+      HashSet<string> seen = new HashSet<string>();
       // Shared across all pages and stories; each Walk call spends one unit, and once the budget
       // is exhausted the remaining shapes are skipped.
       int budget = 6000;
@@ -385,11 +385,11 @@ namespace RalvoVel {
           if (budget <= 0) break;
           try {
             dynamic story = s.Text.Story;
-            Walk(story, (int)story.Start, (int)story.End, used, seen, ref budget, 0);
+            Walk(story, (int)story.Start, (int)story.End, seen, result, ref budget, 0);
           } catch (Exception) { }
         }
       }
-      return seen;
+      return result;
     }
 
     // 文本区间二分：读 Font/Style 属性，区间内不一致时对半再读，把用到的字体收进来
@@ -400,21 +400,21 @@ namespace RalvoVel {
       dynamic r = story.Range(start, end);
       string fam = "";
       // The sentinel -99 marks an unreadable Style and forces a split.
-      int ps = -99;
-      try { fam = (string)((dynamic)r).Font ?? ""; } catch (Exception) { }
-      try { ps = (int)((dynamic)r).Style; } catch (Exception) { }
+      int style = -99;
+      try { fam = (string)r.Font ?? ""; } catch (Exception) { }
+      try { style = (int)r.Style; } catch (Exception) { }
       // For example, a range 0..10 whose Font reads empty is split into 0..5 and 5..10; splitting
       // stops at single characters or depth 24, and whatever was read there is then recorded.
-      if ((string.IsNullOrEmpty(fam) || ps < 0 || ps > 17) && end - start > 1 && depth <= 24) {
+      if ((string.IsNullOrEmpty(fam) || style < 0 || style > 17) && end - start > 1 && depth <= 24) {
         int mid = (start + end) / 2;
         Walk(story, start, mid, seen, result, ref budget, depth + 1);
         Walk(story, mid, end, seen, result, ref budget, depth + 1);
         return;
       }
       if (!string.IsNullOrEmpty(fam)) {
-        string ps2 = Ps(fam, ps);
+        string name = Ps(fam, style);
         // The HashSet keeps result free of duplicates while preserving discovery order.
-        if (ps2 != null && seen.Add(ps2)) result.Add(ps2);
+        if (name != null && seen.Add(name)) result.Add(name);
       }
     }
 
@@ -438,13 +438,13 @@ namespace RalvoVel {
     // 没开文档返回空字符串；否则是文档键 + 页数 + 当前页形状数
     object DocKey() {
       dynamic a = App();
-      if (((dynamic)a).Documents.Count == 0) return "";
+      if (a.Documents.Count == 0) return "";
       dynamic d = a.ActiveDocument;
       int n = 0;
       // The shape count falls back to 0 when it can't be read; the key is "DocId|pages|shapes", so
       // it changes when the active document, its page count or the current page's shape count
       // changes.
-      try { n = (int)((dynamic)d.ActivePage.Shapes).Count; } catch (Exception) { }
+      try { n = (int)d.ActivePage.Shapes.Count; } catch (Exception) { }
       return DocId(d) + "|" + (int)d.Pages.Count + "|" + n;
     }
   }
