@@ -426,21 +426,21 @@ namespace RalvoVel {
                             items.Add(new object[] { info.Name, isDir, isDir ? 0L : ((FileInfo)info).Length, Seconds(info.LastWriteTime) });
                         } catch (Exception) { }
                     }
-                    return (object)items;
+                    return items;
                 });
             case "stat":
                 return await Task.Run(() => {
                     string path = S(a, "path");
                     if (Directory.Exists(path)) {
                         DirectoryInfo d = new DirectoryInfo(path);
-                        return (object)new Dictionary<string, object> {
+                        return new Dictionary<string, object> {
                             { "dir", true }, { "size", 0 }, { "mtime", Seconds(d.LastWriteTime) }, { "mtimeMs", Millis(d.LastWriteTime) }
                         };
                     }
                     FileInfo f = new FileInfo(path);
                     // A missing path gives null rather than an error.
                     if (!f.Exists) return null;
-                    return (object)new Dictionary<string, object> {
+                    return new Dictionary<string, object> {
                         { "dir", false }, { "size", f.Length }, { "mtime", Seconds(f.LastWriteTime) }, { "mtimeMs", Millis(f.LastWriteTime) }
                     };
                 });
@@ -452,7 +452,7 @@ namespace RalvoVel {
                     // The share mode allows other writers and deleters, so a file still open
                     // elsewhere can be read.
                     using (FileStream f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)) {
-                        if (offset > f.Length) return (object)"";
+                        if (offset > f.Length) return "";
                         f.Position = offset;
                         // For a 10-byte file, offset 4 and length 100 give a 6-byte buffer; an
                         // offset equal to the length gives an empty buffer and an empty string.
@@ -462,7 +462,7 @@ namespace RalvoVel {
                         // buffer is full or the end is reached, and only the bytes got are
                         // encoded.
                         while (got < buffer.Length) { int n = f.Read(buffer, got, buffer.Length - got); if (n <= 0) break; got += n; }
-                        return (object)Convert.ToBase64String(buffer, 0, got);
+                        return Convert.ToBase64String(buffer, 0, got);
                     }
                 });
             case "readText":
@@ -470,7 +470,7 @@ namespace RalvoVel {
                     string path = S(a, "path");
                     // A missing file or an I/O error gives null; other exceptions reach the page
                     // as errors.
-                    try { return File.Exists(path) ? (object)File.ReadAllText(path, Encoding.UTF8) : null; }
+                    try { return File.Exists(path) ? File.ReadAllText(path, Encoding.UTF8) : null; }
                     catch (IOException) { return null; }
                 });
             case "writeText":
@@ -485,7 +485,7 @@ namespace RalvoVel {
                     // backup; a new target is simply moved into place.
                     if (File.Exists(path)) File.Replace(tmp, path, null, true);
                     else File.Move(tmp, path);
-                    return (object)true;
+                    return true;
                 });
             case "remove":
                 return await Task.Run(() => {
@@ -494,13 +494,13 @@ namespace RalvoVel {
                     // and the reply is still true.
                     try { if (Directory.Exists(path)) Directory.Delete(path, true); else File.Delete(path); }
                     catch (IOException) { }
-                    return (object)true;
+                    return true;
                 });
             case "saveDialog":
                 using (SaveFileDialog save = new SaveFileDialog { Title = S(a, "title"), FileName = S(a, "name"), Filter = "JSON 文件 (*.json)|*.json|所有文件 (*.*)|*.*", InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop), OverwritePrompt = true }) {
                     // The dialog runs modally on the UI thread; the chosen path is returned, or
                     // null on cancel.
-                    return (object)(save.ShowDialog(TopLevelOwner()) == DialogResult.OK ? save.FileName : null);
+                    return save.ShowDialog(TopLevelOwner()) == DialogResult.OK ? save.FileName : null;
                 }
             case "openDialog": {
                 List<string> open = a.ContainsKey("types") ? Json.Strings(a["types"]) : new List<string>();
@@ -508,7 +508,7 @@ namespace RalvoVel {
                 // labelled with the upper-cased types and an all-files filter always follows.
                 string patterned = open.Count > 0 ? string.Join(";", open.Select(t => "*." + t)) : "*.*";
                 using (OpenFileDialog dialog = new OpenFileDialog { Title = S(a, "title"), Filter = (open.Count > 0 ? string.Join("、", open).ToUpperInvariant() + " 文件|" + patterned + "|" : "") + "所有文件 (*.*)|*.*", InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop) }) {
-                    return (object)(dialog.ShowDialog(TopLevelOwner()) == DialogResult.OK ? dialog.FileName : null);
+                    return dialog.ShowDialog(TopLevelOwner()) == DialogResult.OK ? dialog.FileName : null;
                 }
             }
             case "copy":
