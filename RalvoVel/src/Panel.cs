@@ -503,11 +503,11 @@ namespace RalvoVel {
                     return save.ShowDialog(TopLevelOwner()) == DialogResult.OK ? save.FileName : null;
                 }
             case "openDialog": {
-                List<string> open = a.ContainsKey("types") ? Json.Strings(a["types"]) : new List<string>();
+                List<string> types = a.ContainsKey("types") ? Json.Strings(a["types"]) : new List<string>();
                 // Types such as svg and png give the pattern *.svg;*.png; the first filter is
                 // labelled with the upper-cased types and an all-files filter always follows.
-                string patterned = open.Count > 0 ? string.Join(";", open.Select(t => "*." + t)) : "*.*";
-                using (OpenFileDialog dialog = new OpenFileDialog { Title = S(a, "title"), Filter = (open.Count > 0 ? string.Join("、", open).ToUpperInvariant() + " 文件|" + patterned + "|" : "") + "所有文件 (*.*)|*.*", InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop) }) {
+                string patterns = types.Count > 0 ? string.Join(";", types.Select(t => "*." + t)) : "*.*";
+                using (OpenFileDialog dialog = new OpenFileDialog { Title = S(a, "title"), Filter = (types.Count > 0 ? string.Join("、", types).ToUpperInvariant() + " 文件|" + patterns + "|" : "") + "所有文件 (*.*)|*.*", InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop) }) {
                     return dialog.ShowDialog(TopLevelOwner()) == DialogResult.OK ? dialog.FileName : null;
                 }
             }
