@@ -2,7 +2,7 @@
  * Builds the list of installed font faces the application offers, one entry per family, weight and
  * slant. Enumerate asks GDI for each family's styles on a single memory DC and selects each face
  * into that DC so PostScript can read the PostScript name from the font's name table. Style maps
- * weight and slant to the .FNT style index. After all families are read, PostScript names that
+ * weight and slant to the CorelDRAW Style index. After all families are read, PostScript names that
  * occur in more than one family are rewritten so every returned Name is unique. CharSets uses the
  * same enumeration to report only the character sets of one family.
  */
@@ -29,7 +29,7 @@ namespace RalvoVel
         public string Style;   // "Bold Italic", etc.
         public int Weight;
         public bool Italic;
-        public int CdrStyle = -1; // .FNT style index, -1 when the family has one style
+        public int CdrStyle = -1; // CorelDRAW Style index, -1 when the family has one style
     }
 
     /// <summary>
@@ -131,7 +131,7 @@ namespace RalvoVel
             return mac;
         }
 
-        // .FNT style index from weight and italic; -1 for weights between 251 and 350.
+        // CorelDRAW Style index from weight and italic; -1 for weights between 251 and 350.
         private static int Style(int weight, bool italic)
         {
             // Example: weight 400 gives 0, 600 gives 10, 700 gives 1, 900 gives 14; 300 falls
